@@ -8,17 +8,18 @@ internal partial class Module1 {
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_uninitialized;
     // In how many app domains the module is initialized.
-    internal static int dp;
-    // dn: per-process start-up done. du: native start-up done. dr: this module did the native
-    // start-up, so its exit tears it down. dl: the default-domain start-up ran and its exit is owed.
-    internal static bool dn;
-    internal static bool du;
-    internal static bool dr;
-    internal static bool dl;
+    internal static int domainCount;
+    // The per-process and the native start-up are done.
+    internal static bool perProcessInitialized;
+    internal static bool nativeInitialized;
+    // This module did the native start-up, so its exit tears it down.
+    internal static bool ownsNativeStartup;
+    // The default-domain start-up ran and its exit is owed.
+    internal static bool defaultDomainInitialized;
     // The process exit list: begin and end, both encoded, and its capacity in entries.
-    internal static unsafe void* eg;
-    internal static unsafe void* ek;
-    internal static ulong eh;
+    internal static unsafe void* __onexitbegin_m;
+    internal static unsafe void* __onexitend_m;
+    internal static ulong __exit_list_size_m;
 
     // Runs when the runtime loads this module; the stage message lives only for the call.
     [ModuleInitializer]
@@ -48,13 +49,13 @@ internal partial class Module1 {
     internal static void ht()
     {
         _initatexit_m();
-        dn = true;
+        perProcessInitialized = true;
         if (__scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_uninitialized) {
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initialized;
-            dr = true;
+            ownsNativeStartup = true;
         }
-        du = true;
-        dl = true;
+        nativeInitialized = true;
+        defaultDomainInitialized = true;
     }
 
     internal static unsafe void ii(LanguageSupport* __this)
@@ -82,7 +83,7 @@ internal partial class Module1 {
         if (GetInitializedFlag()) {
             ExitCallback(null);
         }
-        dl = false;
+        defaultDomainInitialized = false;
     }
 
     internal static unsafe void ja(object value)
@@ -113,7 +114,7 @@ internal partial class Module1 {
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref eg, ref ek);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     internal static unsafe void _app_exit_callback()

@@ -314,14 +314,14 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitializationNeeded()
     {
-        return (hp() && !dn)
-            || (hq() && !du && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_uninitialized);
+        return (hp() && !perProcessInitialized)
+            || (hq() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return dl;
+        return defaultDomainInitialized;
     }
 
     internal static void ResetModuleInitialized()
@@ -388,16 +388,16 @@ internal partial class Module1 {
     internal unsafe static int ExitCallback(void* cookie)
     {
         // The exit callbacks run first. Native teardown through _cexit and the reset to the
-        // uninitialized state happen only when dr is set, and dr is cleared so they are not
-        // repeated.
+        // uninitialized state happen only when ownsNativeStartup is set, and ownsNativeStartup
+        // is cleared so they are not repeated.
         _exit_callback();
-        dn = false;
-        if (dr) {
+        perProcessInitialized = false;
+        if (ownsNativeStartup) {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_uninitialized;
-            dr = false;
+            ownsNativeStartup = false;
         }
-        du = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -412,8 +412,8 @@ internal partial class Module1 {
             // initialization.
             if (Interlocked.Exchange(ref unloadHandled, 1) == 0) {
                 // The decrement is taken before the exit callback runs. Only the caller that
-                // brought dp to 0 calls il(), and only after that callback.
-                bool num = Interlocked.Decrement(ref dp) == 0;
+                // brought domainCount to 0 calls il(), and only after that callback.
+                bool num = Interlocked.Decrement(ref domainCount) == 0;
                 InvokeAppExitCallback();
                 if (num) {
                     il();
@@ -431,7 +431,7 @@ internal partial class Module1 {
             // Mirrors DomainUnload for a failed load: it undoes the increment from Initialize and
             // runs the exit callback. Any exception here is wrapped together with the load
             // failure, so neither is lost.
-            bool num = Interlocked.Decrement(ref dp) == 0;
+            bool num = Interlocked.Decrement(ref domainCount) == 0;
             InvokeAppExitCallback();
             if (num) {
                 il();
@@ -472,18 +472,19 @@ internal partial class Module1 {
             }
             finally {
                 // The increment and the flag are set inside the finally of an empty try, which a
-                // thread abort cannot interrupt, so dp is never raised without flag also being
-                // true. The catch blocks rely on this to undo the increment only when it happened.
-                Interlocked.Increment(ref dp);
+                // thread abort cannot interrupt, so domainCount is never raised without flag also
+                // being true. The catch blocks rely on this to undo the increment only when it
+                // happened.
+                Interlocked.Increment(ref domainCount);
                 flag = true;
             }
 
             ii(__this);
         }
         catch (Exception ex) {
-            // Cleanup decrements dp, so it runs only when the increment above took place. The
-            // failure is then rethrown as a ModuleLoadException carrying whatever stage message
-            // the handle held when it occurred.
+            // Cleanup decrements domainCount, so it runs only when the increment above took place.
+            // The failure is then rethrown as a ModuleLoadException carrying whatever stage
+            // message the handle held when it occurred.
             if (flag) {
                 Cleanup(__this, ex);
             }
@@ -630,9 +631,9 @@ internal partial class Module1 {
             // 256 bytes hold 32 entries of 8 bytes, one function pointer each in a 64-bit process.
             // Begin is stored encoded and end equals begin, so the list starts empty. Returns 0
             // without allocating when no lock exists.
-            eg = (delegate*<void>*)EncodePointer(ptr.ToPointer());
-            ek = eg;
-            eh = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32uL;
             return 1;
         }
 

@@ -40,7 +40,7 @@ public unsafe class ModuleTests {
     {
         Assert.Equal(1, Module1.moduleInitialized);
         Assert.False(Module1.IsInitializationNeeded());
-        Assert.True(Module1.eg != null && Module1.__onexitbegin_app_domain != null);
+        Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null);
     }
 
     [Fact]
@@ -48,7 +48,7 @@ public unsafe class ModuleTests {
     {
         calls.Clear();
         Module1.__onexitend_app_domain = Append(Module1.__onexitend_app_domain, &First);
-        Module1.ek = Append(Module1.ek, &Second);
+        Module1.__onexitend_m = Append(Module1.__onexitend_m, &Second);
         try {
             Module1.DomainUnload(null, EventArgs.Empty);
             Module1.DomainUnload(null, EventArgs.Empty);
