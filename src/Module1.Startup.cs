@@ -36,17 +36,17 @@ internal partial class Module1 {
     }
 
     // The module has both per-process and native start-up steps.
-    internal static bool hp()
+    internal static bool HasPerProcessStartup()
     {
         return true;
     }
 
-    internal static bool hq()
+    internal static bool HasNativeStartup()
     {
         return true;
     }
 
-    internal static void ht()
+    internal static void RunDefaultDomainStartup()
     {
         _initatexit_m();
         perProcessInitialized = true;
@@ -58,7 +58,7 @@ internal partial class Module1 {
         defaultDomainInitialized = true;
     }
 
-    internal static unsafe void ii(LanguageSupport* __this)
+    internal static unsafe void InitializeAppDomain(LanguageSupport* __this)
     {
         ResetModuleInitialized();
         ResetUnloadHandled();
@@ -78,7 +78,7 @@ internal partial class Module1 {
     }
 
     // The default-domain exit, run by the last domain to go.
-    internal static unsafe void il()
+    internal static unsafe void UninitializeDefaultDomain()
     {
         if (GetInitializedFlag()) {
             ExitCallback(null);
@@ -86,7 +86,7 @@ internal partial class Module1 {
         defaultDomainInitialized = false;
     }
 
-    internal static unsafe void ja(object value)
+    internal static unsafe void SetLockHandleTarget(object value)
     {
         if (lockHandle == null) {
             lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
@@ -97,13 +97,13 @@ internal partial class Module1 {
         }
     }
 
-    internal static object jb()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
-    internal static unsafe void jc()
+    internal static unsafe void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null) {

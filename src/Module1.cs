@@ -314,8 +314,8 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitializationNeeded()
     {
-        return (hp() && !perProcessInitialized)
-            || (hq() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_uninitialized);
+        return (HasPerProcessStartup() && !perProcessInitialized)
+            || (HasNativeStartup() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -362,10 +362,10 @@ internal partial class Module1 {
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultDomain(LanguageSupport* __this)
     {
-        // The stage message is set before ht() runs, so a failure there is reported as a
-        // default-appdomain error.
+        // The stage message is set before RunDefaultDomainStartup() runs, so a failure there is
+        // reported as a default-appdomain error.
         SetHandleTarget((__gcHandleOf*)__this, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ht();
+        RunDefaultDomainStartup();
     }
 
     [DebuggerStepThrough]
@@ -412,11 +412,12 @@ internal partial class Module1 {
             // initialization.
             if (Interlocked.Exchange(ref unloadHandled, 1) == 0) {
                 // The decrement is taken before the exit callback runs. Only the caller that
-                // brought domainCount to 0 calls il(), and only after that callback.
+                // brought domainCount to 0 calls UninitializeDefaultDomain(), and only after that
+                // callback.
                 bool num = Interlocked.Decrement(ref domainCount) == 0;
                 InvokeAppExitCallback();
                 if (num) {
-                    il();
+                    UninitializeDefaultDomain();
                 }
             }
         }
@@ -434,7 +435,7 @@ internal partial class Module1 {
             bool num = Interlocked.Decrement(ref domainCount) == 0;
             InvokeAppExitCallback();
             if (num) {
-                il();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex) {
@@ -479,7 +480,7 @@ internal partial class Module1 {
                 flag = true;
             }
 
-            ii(__this);
+            InitializeAppDomain(__this);
         }
         catch (Exception ex) {
             // Cleanup decrements domainCount, so it runs only when the increment above took place.
@@ -561,7 +562,7 @@ internal partial class Module1 {
     internal unsafe static void SetLockObject(object value)
     {
         lockHandle = (void*)0;
-        ja(value);
+        SetLockHandleTarget(value);
     }
 
     [DebuggerStepThrough]
@@ -570,7 +571,7 @@ internal partial class Module1 {
     internal static bool IsLockCreated()
     {
         int result;
-        if (jb() == null) {
+        if (GetLockObject() == null) {
             result = 0;
         }
         else {
@@ -600,7 +601,7 @@ internal partial class Module1 {
     {
         lockCount--;
         if (lockCount == 0) {
-            jc();
+            FreeLockHandle();
         }
     }
 
