@@ -99,7 +99,7 @@ internal partial class Module1 {
     [DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free")]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    internal static extern unsafe void FreeMemory(void* p0);
+    internal static extern unsafe void FreeMemory(void* block);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -108,12 +108,12 @@ internal partial class Module1 {
     [DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc")]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    internal static extern unsafe void* AllocateMemory(ulong p0);
+    internal static extern unsafe void* AllocateMemory(ulong size);
 
     [DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern unsafe int strncpy_s(sbyte* p0, ulong p1, sbyte* p2, ulong p3);
+    internal static extern unsafe int strncpy_s(sbyte* dest, ulong destSize, sbyte* source, ulong count);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("VCRUNTIME140.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
@@ -239,23 +239,23 @@ internal partial class Module1 {
         // entries are appended to whatever the list already holds.
         if (pathList != null && !string.IsNullOrEmpty(paths)) {
             if (!string.IsNullOrEmpty(basePath)) {
-                string[] array = paths.Split(';');
-                int num = 0;
-                if (num < array.Length) {
+                string[] entries = paths.Split(';');
+                int index = 0;
+                if (index < entries.Length) {
                     do {
-                        string text = array[num];
+                        string entry = entries[index];
                         // Only entries beginning with ".\" are resolved against basePath. Other
                         // relative entries, and empty entries from doubled semicolons, are added
                         // as they are. Example: "a;.\lib;;C:\x" with basePath "C:\p" adds "a",
                         // "C:\p\lib", "", "C:\x".
-                        if (!string.IsNullOrEmpty(text) && !Path.IsPathRooted(text) && text.StartsWith(".\\")) {
-                            text = Path.Combine(basePath, text.Substring(2));
+                        if (!string.IsNullOrEmpty(entry) && !Path.IsPathRooted(entry) && entry.StartsWith(".\\")) {
+                            entry = Path.Combine(basePath, entry.Substring(2));
                         }
 
-                        pathList.Add(text);
-                        num++;
+                        pathList.Add(entry);
+                        index++;
                     }
-                    while (num < array.Length);
+                    while (index < entries.Length);
                 }
             }
             else {
@@ -404,7 +404,7 @@ internal partial class Module1 {
     [PrePrepareMethod]
     [SecurityCritical]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object sender, EventArgs e)
     {
         if (moduleInitialized != 0) {
             // Only the first caller that finds unloadHandled at 0 runs the exit work. Later unload
@@ -414,9 +414,9 @@ internal partial class Module1 {
                 // The decrement is taken before the exit callback runs. Only the caller that
                 // brought domainCount to 0 calls UninitializeDefaultDomain(), and only after that
                 // callback.
-                bool num = Interlocked.Decrement(ref domainCount) == 0;
+                bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
                 InvokeAppExitCallback();
-                if (num) {
+                if (lastDomain) {
                     UninitializeDefaultDomain();
                 }
             }
@@ -432,9 +432,9 @@ internal partial class Module1 {
             // Mirrors DomainUnload for a failed load: it undoes the increment from Initialize and
             // runs the exit callback. Any exception here is wrapped together with the load
             // failure, so neither is lost.
-            bool num = Interlocked.Decrement(ref domainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             InvokeAppExitCallback();
-            if (num) {
+            if (lastDomain) {
                 UninitializeDefaultDomain();
             }
         }
@@ -464,7 +464,7 @@ internal partial class Module1 {
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal unsafe static void Initialize(LanguageSupport* __this)
     {
-        bool flag = false;
+        bool domainCounted = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try {
             SetHandleTarget((__gcHandleOf*)__this, "The C++ module failed to load.\n");
@@ -472,12 +472,12 @@ internal partial class Module1 {
             try {
             }
             finally {
-                // The increment and the flag are set inside the finally of an empty try, which a
-                // thread abort cannot interrupt, so domainCount is never raised without flag also
-                // being true. The catch blocks rely on this to undo the increment only when it
-                // happened.
+                // The increment and domainCounted are set inside the finally of an empty try, which
+                // a thread abort cannot interrupt, so domainCount is never raised without
+                // domainCounted also being true. The catch blocks rely on this to undo the
+                // increment only when it happened.
                 Interlocked.Increment(ref domainCount);
-                flag = true;
+                domainCounted = true;
             }
 
             InitializeAppDomain(__this);
@@ -486,13 +486,13 @@ internal partial class Module1 {
             // Cleanup decrements domainCount, so it runs only when the increment above took place.
             // The failure is then rethrown as a ModuleLoadException carrying whatever stage
             // message the handle held when it occurred.
-            if (flag) {
+            if (domainCounted) {
                 Cleanup(__this, ex);
             }
             ThrowModuleLoadException(GetHandleTarget((__gcHandleOf*)__this), ex);
         }
         catch {
-            if (flag) {
+            if (domainCounted) {
                 Cleanup(__this, null);
             }
             ThrowModuleLoadException(GetHandleTarget((__gcHandleOf*)__this), null);
