@@ -181,7 +181,7 @@ internal partial class Module1 {
             // maxLength bytes, including the terminator, is copied, and the result is always
             // terminated. A null source leaves dest unchanged. The temporary ANSI copy is freed
             // right after.
-            strncpy_s(dest, maxLength, (sbyte*)ptr.ToPointer(), unchecked((ulong)(-1)));
+            strncpy_s(dest, maxLength, (sbyte*)ptr.ToPointer(), ulong.MaxValue);
             Marshal.FreeHGlobal(ptr);
         }
     }
@@ -207,7 +207,7 @@ internal partial class Module1 {
 
     internal static unsafe void FreeUnmanagedString(UnmanagedString* value)
     {
-        FreeMemory(*(void**)(value));
+        FreeMemory(value->chars);
     }
 
     internal static string GetAssemblyLocation()
@@ -505,18 +505,16 @@ internal partial class Module1 {
         // The first pointer-sized field of __this holds a GCHandle whose target is the current
         // stage message. Each start-up step stores its message before doing its work, so a failure
         // is reported with the text of the step that was running.
-        IntPtr gcHandle = new IntPtr(*(void**)(__this));
-        GCHandle gCHandle = (GCHandle)gcHandle;
-        return (string)gCHandle.Target;
+        GCHandle handle = (GCHandle)__this->handle;
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static __gcHandleOf* SetHandleTarget(__gcHandleOf* __this, string value)
     {
-        IntPtr gcHandle = new IntPtr(*(void**)(__this));
-        GCHandle gCHandle = (GCHandle)gcHandle;
-        gCHandle.Target = value;
+        GCHandle handle = (GCHandle)__this->handle;
+        handle.Target = value;
         return __this;
     }
 
@@ -524,12 +522,11 @@ internal partial class Module1 {
     [SecurityCritical]
     internal unsafe static void FreeHandle(__gcHandleOf* __this)
     {
-        IntPtr gcHandle = new IntPtr(*(void**)(__this));
-        GCHandle gCHandle = (GCHandle)gcHandle;
+        GCHandle handle = (GCHandle)__this->handle;
         // After Free the field is zeroed. Converting that zero back to a GCHandle throws, so a
         // second FreeHandle on the same object fails.
-        gCHandle.Free();
-        *(void**)(__this) = null;
+        handle.Free();
+        __this->handle = IntPtr.Zero;
     }
 
     [SecuritySafeCritical]
@@ -538,8 +535,7 @@ internal partial class Module1 {
     {
         // Allocates a normal handle with no target yet. It must be released by exactly one
         // FreeHandle call.
-        IntPtr value = (IntPtr)GCHandle.Alloc(null);
-        *(void**)(__this) = value.ToPointer();
+        __this->handle = (IntPtr)GCHandle.Alloc(null);
         return __this;
     }
 
@@ -550,8 +546,7 @@ internal partial class Module1 {
         // Returns the boxed GCHandle only when one has been stored. With no handle it returns null
         // rather than a default handle.
         if (lockHandle != null) {
-            IntPtr value = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(value);
+            return GCHandle.FromIntPtr(new IntPtr(lockHandle));
         }
 
         return null;
@@ -561,7 +556,7 @@ internal partial class Module1 {
     [SecurityCritical]
     internal unsafe static void SetLockObject(object value)
     {
-        lockHandle = (void*)0;
+        lockHandle = null;
         SetLockHandleTarget(value);
     }
 
@@ -570,15 +565,7 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockCreated()
     {
-        int result;
-        if (GetLockObject() == null) {
-            result = 0;
-        }
-        else {
-            result = 1;
-        }
-
-        return (byte)result != 0;
+        return GetLockObject() != null;
     }
 
     [DebuggerStepThrough]
@@ -632,7 +619,7 @@ internal partial class Module1 {
             // 256 bytes hold 32 entries of 8 bytes, one function pointer each in a 64-bit process.
             // Begin is stored encoded and end equals begin, so the list starts empty. Returns 0
             // without allocating when no lock exists.
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+            __onexitbegin_m = EncodePointer(ptr.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size_m = 32uL;
             return 1;
@@ -649,7 +636,7 @@ internal partial class Module1 {
             // Same layout as _initatexit_m: 256 bytes for 32 eight-byte entries, with begin and
             // end encoded and equal.
             IntPtr ptr = Marshal.AllocHGlobal(256);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+            __onexitbegin_app_domain = EncodePointer(ptr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32uL;
         }
@@ -660,8 +647,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static ModuleHandle GetModuleHandle()
     {
-        Module module = typeof(ThisModule).Module;
-        return module.ModuleHandle;
+        return typeof(ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]
